@@ -103,7 +103,7 @@ namespace can_programmer
             }
 
             //Запускаем поток чтения
-            foxReadTh = new Thread(ReadFox);
+            foxReadTh = new Thread(ReadFox) { IsBackground = true };
             // The reader must run before the first request so the device's reply is not missed.
             foxReadTh.Start();
 
@@ -127,8 +127,8 @@ namespace can_programmer
                 if ((i % 10) == 0)
                 {
                     canmsg.aby_data[0] = 0x01;
-                    // A send failure returns silently without closing the handle.
-                    if (CanSend(handle, ref canmsg, ref l_len) != 0) return;
+                    // A send failure closes the handle and returns without a message.
+                    if (CanSend(handle, ref canmsg, ref l_len) != 0) { CanClose(handle); return; }
                     StatusLbl.Dispatcher.Invoke(new UpdateStatusCallback(this.UpdateStatus), new object[] { $"Соединение устанавливается... {i / 10}", false });
                 }
                 Thread.Sleep(10);
@@ -178,6 +178,7 @@ namespace can_programmer
                     {
                         MessageBox.Show("Ошибка!\nНеудачная отправка сообщения");
                         SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { "ОШИБКА неудачная отправка CRC в CAN-fox\n" });
+                        CanClose(handle);
                         return;
                     }
 

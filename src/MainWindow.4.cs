@@ -32,7 +32,7 @@ namespace can_programmer
 
                 SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { $"Открываем порт {serialPort.PortName}\n" });
                 serialPort.Open();
-                hackerReadTh = new Thread(ReadHacker);
+                hackerReadTh = new Thread(ReadHacker) { IsBackground = true };
                 hackerReadTh.Start();
                 SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { "Успешное открытие порта\n" });
 
@@ -66,7 +66,7 @@ namespace can_programmer
                 {
                     // Single-byte frame carrying command 01. For example, CAN_ID 0x700 gives
                     // "t7001" + "01". The request is sent 100 times at 100 ms, about 10 s.
-                    WriteData("t" + CAN_ID.ToString("X") + @"101" + "\r");
+                    WriteData("t" + CAN_ID.ToString("X3") + @"101" + "\r");
                     StatusLbl.Dispatcher.Invoke(new UpdateStatusCallback(this.UpdateStatus), new object[] { $"Соединение устанавливается... {i}", false });
                     Thread.Sleep(100);
                     if (isAnswer) { break; }
@@ -94,7 +94,7 @@ namespace can_programmer
                     {
                         // Data length digit 8, then command 02 and the page number. Convert.ToByte
                         // limits this to 256 pages.
-                        msg = "t" + CAN_ID.ToString("X") + @"802" + Convert.ToByte(i).ToString("X2");
+                        msg = "t" + CAN_ID.ToString("X3") + @"802" + Convert.ToByte(i).ToString("X2");
                         for (int k = 0; k < PageSize; k++) { arrayPage[k] = writeBytes[i, k]; }
                         byte[] byteCRC = BitConverter.GetBytes(CRC32(arrayPage));
 
@@ -123,7 +123,7 @@ namespace can_programmer
 
                         for (int j = 0; j < (PageSize / 8); j++)
                         {
-                            msg = "t" + CAN_ID.ToString("X") + @"8";
+                            msg = "t" + CAN_ID.ToString("X3") + @"8";
 
                             for (int k = 0; k < 8; k++)
                             {
@@ -187,10 +187,9 @@ namespace can_programmer
                     }
 
                     //Посылаем запрос на запись всех страниц и определение корректности всего файла после записи
-                    WriteData("t" + CAN_ID.ToString("X") + @"103" + "\r"); Thread.Sleep(5);
-                    // Closes the bus channel before waiting. The device's reply is waited for over
-                    // the next 0.5 s.
-                    WriteData("C\r");
+                    WriteData("t" + CAN_ID.ToString("X3") + @"103" + "\r"); Thread.Sleep(5);
+                    // The device's reply is waited for over the next 0.5 s. The bus channel is
+                    // closed after it.
                     for (int i = 50; i > 0; i--){ if (isAnswer) { break; } Thread.Sleep(10); }
 
                     if (msgAns == "02" || !isAnswer)
@@ -204,6 +203,7 @@ namespace can_programmer
                     else
                     {
                         isAnswer = false;
+                        WriteData("C\r");
                         Thread.Sleep(50);
                         if (serialPort.IsOpen) { SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { "Закрываем порт.\n" }); serialPort.Close(); }
                         StatusLbl.Dispatcher.Invoke(new UpdateStatusCallback(this.UpdateStatus), new object[] { "Загрузка завершена", false });

@@ -126,6 +126,8 @@ namespace can_programmer
         /// </summary>
         private void StartBtn_Click(object sender, RoutedEventArgs e)
         {
+            // A click while a run is still going is ignored.
+            if ((foxTh != null && foxTh.IsAlive) || (hackerTh != null && hackerTh.IsAlive)) { return; }
             try
             {
                 using (FileStream file = File.OpenRead(filePath))
@@ -154,15 +156,15 @@ namespace can_programmer
             SecretLog.Text += $"Нажата кнопка 'Старт' {HardwareBox.SelectedItem.ToString()}\n";
             SecretLog.ScrollToEnd();
 
-            // Flashing runs on a worker thread so the UI stays responsive. The Start button stays
-            // enabled, so a second click starts another run.
-            if (HardwareBox.SelectedItem.ToString() == "CAN-fox") { foxTh = new Thread(RunFox); foxTh.Start(); }
+            // Flashing runs on a background worker thread so the UI stays responsive. The Start
+            // button stays enabled, but a second click does nothing until the run ends.
+            if (HardwareBox.SelectedItem.ToString() == "CAN-fox") { foxTh = new Thread(RunFox) { IsBackground = true }; foxTh.Start(); }
             else if (HardwareBox.SelectedItem.ToString() == "CAN-hacker")
             {
                 portName = PortBox.Text;
                 SecretLog.Text += $"Порт {portName}\n";
                 SecretLog.ScrollToEnd();
-                hackerTh = new Thread(RunHacker); hackerTh.Start();
+                hackerTh = new Thread(RunHacker) { IsBackground = true }; hackerTh.Start();
             }
         }
 
@@ -210,8 +212,8 @@ namespace can_programmer
         }
 
         /// <summary>
-        /// Shuts down the whole application so the foreground worker threads do not keep the
-        /// process alive.
+        /// Shuts down the whole application. The worker threads are background threads, so they
+        /// do not keep the process alive.
         /// </summary>
         private void window_Closing(object sender, System.ComponentModel.CancelEventArgs e) { Application.Current.Shutdown(); }
 
