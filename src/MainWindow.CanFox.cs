@@ -36,7 +36,7 @@ namespace can_programmer
             string c_ReceiverEvent = "RE";
             string c_ErrorEvent = "EE";
 
-            MainWindow.T_FILTER_MODE t_mode = T_FILTER_MODE.filterMode_standard;
+            T_FILTER_MODE t_mode = T_FILTER_MODE.filterMode_standard;
 
             //Открываем CAN-fox
             // Variante mit Events

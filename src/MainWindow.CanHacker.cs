@@ -314,7 +314,7 @@ namespace can_programmer
                             // keeps bytes from earlier frames beyond index.
                             if (index > 5)
                             {
-                                string msg = System.Text.Encoding.UTF8.GetString(arrBytes);
+                                string msg = Encoding.UTF8.GetString(arrBytes);
 
                                 string ss = "";
                                 foreach (byte b in arrBytes) { ss += $"{b} "; }

@@ -115,7 +115,7 @@ namespace can_programmer
                 isLoadedFile = true;
                 StartBtn.IsEnabled = true;
                 FileLbl.Content = "Выбрано: " + openFile.FileName.Split('\\').Last();
-                filePath = openFile.FileName.ToString();
+                filePath = openFile.FileName;
                 bytecounter();
             }
         }
@@ -153,7 +153,7 @@ namespace can_programmer
             ProgressBar.Visibility = Visibility.Visible;
             StatusLbl.Content = "Запуск...";
 
-            SecretLog.Text += $"Нажата кнопка 'Старт' {HardwareBox.SelectedItem.ToString()}\n";
+            SecretLog.Text += $"Нажата кнопка 'Старт' {HardwareBox.SelectedItem}\n";
             SecretLog.ScrollToEnd();
 
             // Flashing runs on a background worker thread so the UI stays responsive. The Start

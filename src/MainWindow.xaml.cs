@@ -179,7 +179,7 @@ namespace can_programmer
             foreach (var pair in StandartDevices)
             {
                 Devices.Add(pair.Key, new object[] { pair.Value[0], pair.Value[1] });
-            };
+            }
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace can_programmer
             uint crc = 0xFFFFFFFF;
             for (int i = 0; i < data.Length; i += 4)
             {
-                uint val = BitConverter.ToUInt32(new byte[] { data[i], data[i + 1], data[i + 2], data[i + 3] }, 0);
+                uint val = BitConverter.ToUInt32(data, i);
                 crc = CRC32flash(crc, val);
             }
             return crc;
@@ -252,7 +252,7 @@ namespace can_programmer
             crc = dword(crc);
             data = dword(data);
             crc = crc ^ data;
-            for (int i = 0; i < 8; i++) { crc = (dword((uint)(crc << 4))) ^ (CRC_TABLE[(int)(crc >> 28)]); }
+            for (int i = 0; i < 8; i++) { crc = dword(crc << 4) ^ CRC_TABLE[crc >> 28]; }
             return crc;
         }
 
