@@ -316,9 +316,9 @@ namespace can_programmer
                             {
                                 string msg = Encoding.UTF8.GetString(arrBytes);
 
-                                string ss = "";
-                                foreach (byte b in arrBytes) { ss += $"{b} "; }
-                                SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { $"Получено: '{msg}'\n{ss}\n" });
+                                string bytesText = "";
+                                foreach (byte b in arrBytes) { bytesText += $"{b} "; }
+                                SecretLog.Dispatcher.Invoke(new UpdateLogCallback(this.UpdateLog), new object[] { $"Получено: '{msg}'\n{bytesText}\n" });
 
                                 //01
                                 if (msg.Contains("t10080100000000000000") || ((arrBytes[0] == 't') && (arrBytes[1] == '1') && (arrBytes[2] == '0') && (arrBytes[3] == '0') && (arrBytes[6] == '1')))

@@ -36,12 +36,12 @@ namespace can_programmer
 
         private void SpeedBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            int index = Convert.ToInt32(SpeedBox.SelectedItem);
+            int speed = Convert.ToInt32(SpeedBox.SelectedItem);
             // Each speed maps to a CAN-fox baud index and a CAN-hacker "S" command. For example,
             // 250 gives 3 and "S5"; anything unlisted falls back to 250.
             bdrFox = 0;
             bdrHacker = "S8";
-            switch (index)
+            switch (speed)
             {
                 case 20: bdrFox = 7; bdrHacker = "S1"; break;
                 case 50: bdrFox = 6; bdrHacker = "S2"; break;
